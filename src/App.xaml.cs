@@ -1,0 +1,10 @@
+namespace JiraSyncIssueWPF
+{
+    /// <summary>
+    /// Логика взаимодействия для App.xaml
+    /// </summary>
+    public partial class App
+    {
+
+    }
+}

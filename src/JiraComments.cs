@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Atlassian.Jira;
+using Atlassian.Jira.Linq;
+
+namespace JiraSyncIssueWPF
+{
+    // Класс для копирования комментов внутри задачи
+    class JiraComments
+    {
+        // Храним списоки комментов
+        private static List<string> bodys = new List<string>();
+        // Храним подключение к source Jira
+        Jira jiraSrc;
+
+        // Храним подключение к destination Jira
+        Jira jiraDestination;
+
+        // Храним имя проекта source
+        private string projSrc;
+
+        // Храним имя проекта destination
+        private string projDst;
+
+        // Храним имя задачи source
+        private string cntKeySrc;
+
+        // Храним имя задачи destination
+        private string cntKeyDst;
+
+        // Копируем текущий тикет с sorce
+        Issue JsueSrcComm;
+
+        // Копируем текущий тикет с destination
+        Issue JsueDstComm;
+
+        public JiraComments(Jira jiraSrc, Jira jiraDestination, string projSource, string projDestination, string keySrcText, string keyDstText)
+        {
+            this.jiraSrc = jiraSrc;
+            this.jiraDestination = jiraDestination;
+            this.projSrc = projSource;
+            this.projDst = projDestination;
+            this.cntKeySrc = keySrcText;
+            this.cntKeyDst = keyDstText;
+        }
+
+        public void CopyJiraComments()
+        {
+            // Both queries filter on project and exact key, so each normally yields at most one
+            // issue; the ordering only matters if several match.
+            var issuesSrc = jiraSrc.Issues.Queryable.Where(i => i.Project == projSrc && i.Key == cntKeySrc).OrderBy(i => i.Created);
+            var issuesDst = jiraDestination.Issues.Queryable.Where(i => i.Project == projDst && i.Key == cntKeyDst).OrderBy(i => i.Created);
+            //загружаем тикеты в список
+            foreach (var sIssue in issuesSrc)
+            {
+                JsueSrcComm = sIssue;
+                CopyIssueCommentsInList(sIssue);
+            }
+            foreach (var sIssue in issuesDst)
+            {
+                JsueDstComm = sIssue;
+                CopyIssueCommentsInList(sIssue);
+            }
+            // Keeps only bodies that occur exactly once across source and destination together, so
+            // a comment already present on both sides is dropped. Example: source [a, b],
+            // destination [a] gives [b]. A body repeated twice within one issue is dropped too.
+            bodys = bodys.GroupBy(n => n).Where(n => n.Count() == 1).SelectMany(n => n).ToList();
+            // If the destination query found nothing, JsueDstComm is still null here.
+            CopySrcToDstIssueComments(JsueDstComm);
+        }
+        static void CopyIssueCommentsInList(Issue sIssue)
+        {
+            // Blocks the calling thread, which is the UI thread when started from the button,
+            // until the comments arrive.
+            var Comments = sIssue.GetCommentsAsync().GetAwaiter().GetResult();
+            foreach (var Comment in Comments)
+            {
+                // The list is static, so bodies from earlier calls on any instance are still in it
+                // and take part in the filtering.
+                bodys.Add(Comment.Body);
+            }
+        }
+
+        // Копируем комментарии
+        static async void CopySrcToDstIssueComments(Issue DstJiraCommIssue)
+        {
+            // Comments are posted in list order, source bodies before destination bodies, as they
+            // were collected.
+            foreach (var bodyComment in bodys)
+            {
+                await DstJiraCommIssue.AddCommentAsync(bodyComment);
+            }
+        }
+    }
+}
