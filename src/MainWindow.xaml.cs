@@ -18,12 +18,7 @@ namespace JiraSyncIssueWPF
         // Копируем задачи
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // The flag is static and only ever set to true, so once comments were copied it stays
-            // on for later clicks even after unchecking.
-            if (checkComments.IsChecked == true)
-            {
-                checkComment = true;
-            }
+            checkComment = checkComments.IsChecked == true;
             var jiraSrc = Jira.CreateRestClient(copyJiraSrc.Text, nameAuthorSrc.Text, namePassSrc.Text);
             var jiraDestination = Jira.CreateRestClient(copyJiraDest.Text, nameAuthorDst.Text, namePassDst.Text);
 
