@@ -48,6 +48,7 @@ namespace JiraSyncIssueWPF
 
         public void CopyJiraComments()
         {
+            bodys = new List<string>();
             // Both queries filter on project and exact key, so each normally yields at most one
             // issue; the ordering only matters if several match.
             var issuesSrc = jiraSrc.Issues.Queryable.Where(i => i.Project == projSrc && i.Key == cntKeySrc).OrderBy(i => i.Created);
@@ -77,8 +78,6 @@ namespace JiraSyncIssueWPF
             var Comments = sIssue.GetCommentsAsync().GetAwaiter().GetResult();
             foreach (var Comment in Comments)
             {
-                // The list is static, so bodies from earlier calls on any instance are still in it
-                // and take part in the filtering.
                 bodys.Add(Comment.Body);
             }
         }

@@ -38,12 +38,9 @@ namespace JiraSyncIssueWPF
         private void Button_Click_Comment_Transfer(object sender, RoutedEventArgs e)
         {
 
-            // These reuse the login and password boxes of the first tab, not the ones on the
-            // comments tab.
-            var jiraMainSrc = Jira.CreateRestClient(comJiraSrc.Text, nameAuthorSrc.Text, namePassSrc.Text);
-            var jiraMainDestination = Jira.CreateRestClient(comJiraDest.Text, nameAuthorDst.Text, namePassDst.Text);
-            // The project names also come from the first tab.
-            var jirCom = new JiraComments(jiraMainSrc, jiraMainDestination, nameProjectSource.Text, nameProjectDestination.Text, comKeySrc.Text, comKeyDst.Text);
+            var jiraMainSrc = Jira.CreateRestClient(comJiraSrc.Text, comAuthorSrc.Text, comPassSrc.Text);
+            var jiraMainDestination = Jira.CreateRestClient(comJiraDest.Text, comAuthorDst.Text, comPassDst.Text);
+            var jirCom = new JiraComments(jiraMainSrc, jiraMainDestination, comProjSource.Text, comProjDestination.Text, comKeySrc.Text, comKeyDst.Text);
 
             jirCom.CopyJiraComments();
 
