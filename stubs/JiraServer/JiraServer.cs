@@ -55,7 +55,7 @@ public static class JiraServer
                 {
                     filename = files[id].Name,
                     content = $"{request.Scheme}://{request.Host}/secure/attachment/{id}"
-                })
+                }).ToList()
             }
         };
 
@@ -77,7 +77,7 @@ public static class JiraServer
                     {
                         "project" => i => i.Project,
                         "key" => i => i.Key,
-                        var name => null
+                        _ => null
                     };
                     if (field == null)
                     {
