@@ -59,17 +59,22 @@ namespace JiraSyncIssueWPF
                 JsueSrcComm = sIssue;
                 CopyIssueCommentsInList(sIssue);
             }
+            // Комменты source в начале списка
+            var countSrc = bodys.Count;
             foreach (var sIssue in issuesDst)
             {
                 JsueDstComm = sIssue;
                 CopyIssueCommentsInList(sIssue);
             }
-            // Keeps only bodies that occur exactly once across source and destination together, so
-            // a comment already present on both sides is dropped. Example: source [a, b],
-            // destination [a] gives [b]. A body repeated twice within one issue is dropped too.
-            bodys = bodys.GroupBy(n => n).Where(n => n.Count() == 1).SelectMany(n => n).ToList();
-            // If the destination query found nothing, JsueDstComm is still null here.
-            CopySrcToDstIssueComments(JsueDstComm);
+            // Keeps the source bodies that the destination lacks. Example: source [a, b, b],
+            // destination [a, d] gives [b, b].
+            bodys = bodys.Take(countSrc).Where(n => !bodys.Skip(countSrc).Contains(n)).ToList();
+            // If the destination query found nothing, JsueDstComm is still null and nothing is
+            // posted.
+            if (JsueDstComm != null)
+            {
+                CopySrcToDstIssueComments(JsueDstComm);
+            }
         }
         static void CopyIssueCommentsInList(Issue sIssue)
         {
@@ -85,8 +90,7 @@ namespace JiraSyncIssueWPF
         // Копируем комментарии
         static async void CopySrcToDstIssueComments(Issue DstJiraCommIssue)
         {
-            // Comments are posted in list order, source bodies before destination bodies, as they
-            // were collected.
+            // Comments are posted in the source issue's order.
             foreach (var bodyComment in bodys)
             {
                 await DstJiraCommIssue.AddCommentAsync(bodyComment);

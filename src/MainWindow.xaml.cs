@@ -94,12 +94,12 @@ namespace JiraSyncIssueWPF
                 }
                 catch
                 {
-
+                    // Not attached then, as the folder may hold an older file of the same name.
+                    continue;
                 }
                 try
                 {
-                    // Still attempted when the download failed; a failure here is swallowed as
-                    // well.
+                    // A failure here is swallowed.
                     NewIssue.AddAttachment(filePath);
                 }
                 catch

@@ -127,27 +127,30 @@ public class JobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CommentsTabPostsOnceOnlyBodiesFromItsOwnFields()
+    public async Task CommentsTabPostsSourceBodiesTheDestinationLacks()
     {
         var window = new MainWindow();
         window.comJiraSrc.Text = window.comJiraDest.Text = server.Urls.First();
         (window.comAuthorSrc.Text, window.comPassSrc.Text, window.comAuthorDst.Text, window.comPassDst.Text) = ("alice", "secret", "bob", "pass");
         (window.comProjSource.Text, window.comProjDestination.Text) = ("SRC", "DST");
-        NewIssue("SRC", "Первая", "a", "b");
-        var firstDestination = NewIssue("DST", "Первая", "a");
+        NewIssue("SRC", "Первая", "a", "b", "b");
+        var firstDestination = NewIssue("DST", "Первая", "a", "d");
         NewIssue("SRC", "Вторая", "c");
         var secondDestination = NewIssue("DST", "Вторая");
 
         (window.comKeySrc.Text, window.comKeyDst.Text) = ("SRC-1", "DST-1");
         Click(window, "Button_Click_Comment_Transfer");
         Assert.Equal("SRC-1 в DST-1: окончено!", window.comDeb.Content);
-        await Until(() => Comments(firstDestination).Length == 2);
-        Assert.Equal(new[] { "a", "b" }, Comments(firstDestination));
+        await Until(() => Comments(firstDestination).Length == 4);
+        Assert.Equal(new[] { "a", "d", "b", "b" }, Comments(firstDestination));
 
         (window.comKeySrc.Text, window.comKeyDst.Text) = ("SRC-2", "DST-2");
         Click(window, "Button_Click_Comment_Transfer");
         await Until(() => Comments(secondDestination).Length > 0);
         await Task.Delay(500);
         Assert.Equal(new[] { "c" }, Comments(secondDestination));
+
+        (window.comKeySrc.Text, window.comKeyDst.Text) = ("SRC-1", "DST-9");
+        Click(window, "Button_Click_Comment_Transfer");
     }
 }
