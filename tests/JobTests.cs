@@ -150,6 +150,7 @@ public class JobTests : IAsyncLifetime
         await Task.Delay(500);
         Assert.Equal(new[] { "c" }, Comments(secondDestination));
 
+        // Задачи destination нет: ничего не отправляется и ничего не падает
         (window.comKeySrc.Text, window.comKeyDst.Text) = ("SRC-1", "DST-9");
         Click(window, "Button_Click_Comment_Transfer");
     }
