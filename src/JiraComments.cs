@@ -25,16 +25,16 @@ namespace JiraSyncIssueWPF
         private string projDst;
 
         // Храним имя задачи source
-        private string cntKeySrc;
+        private string keySrc;
 
         // Храним имя задачи destination
-        private string cntKeyDst;
+        private string keyDst;
 
         // Копируем текущий тикет с sorce
-        Issue JsueSrcComm;
+        Issue srcIssue;
 
         // Копируем текущий тикет с destination
-        Issue JsueDstComm;
+        Issue dstIssue;
 
         public JiraComments(Jira jiraSrc, Jira jiraDestination, string projSource, string projDestination, string keySrcText, string keyDstText)
         {
@@ -42,8 +42,8 @@ namespace JiraSyncIssueWPF
             this.jiraDestination = jiraDestination;
             this.projSrc = projSource;
             this.projDst = projDestination;
-            this.cntKeySrc = keySrcText;
-            this.cntKeyDst = keyDstText;
+            this.keySrc = keySrcText;
+            this.keyDst = keyDstText;
         }
 
         public void CopyJiraComments()
@@ -51,29 +51,28 @@ namespace JiraSyncIssueWPF
             bodys = new List<string>();
             // Both queries filter on project and exact key, so each normally yields at most one
             // issue; the ordering only matters if several match.
-            var issuesSrc = jiraSrc.Issues.Queryable.Where(i => i.Project == projSrc && i.Key == cntKeySrc).OrderBy(i => i.Created);
-            var issuesDst = jiraDestination.Issues.Queryable.Where(i => i.Project == projDst && i.Key == cntKeyDst).OrderBy(i => i.Created);
+            var issuesSrc = jiraSrc.Issues.Queryable.Where(i => i.Project == projSrc && i.Key == keySrc).OrderBy(i => i.Created);
+            var issuesDst = jiraDestination.Issues.Queryable.Where(i => i.Project == projDst && i.Key == keyDst).OrderBy(i => i.Created);
             //загружаем тикеты в список
             foreach (var sIssue in issuesSrc)
             {
-                JsueSrcComm = sIssue;
+                srcIssue = sIssue;
                 CopyIssueCommentsInList(sIssue);
             }
             // Комменты source в начале списка
             var countSrc = bodys.Count;
             foreach (var sIssue in issuesDst)
             {
-                JsueDstComm = sIssue;
+                dstIssue = sIssue;
                 CopyIssueCommentsInList(sIssue);
             }
             // Keeps the source bodies that the destination lacks. Example: source [a, b, b],
             // destination [a, d] gives [b, b].
             bodys = bodys.Take(countSrc).Where(n => !bodys.Skip(countSrc).Contains(n)).ToList();
-            // If the destination query found nothing, JsueDstComm is still null and nothing is
-            // posted.
-            if (JsueDstComm != null)
+            // If the destination query found nothing, dstIssue is still null and nothing is posted.
+            if (dstIssue != null)
             {
-                CopySrcToDstIssueComments(JsueDstComm);
+                CopySrcToDstIssueComments(dstIssue);
             }
         }
         static void CopyIssueCommentsInList(Issue sIssue)
