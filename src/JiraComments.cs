@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Atlassian.Jira;
 using Atlassian.Jira.Linq;
 
